@@ -26,6 +26,8 @@ namespace System.Data.SqlClient
         // and OBJECTPROPERTY read, made from SQLite's own catalogue on every new connection.
         public static void Prepare(SqliteConnection db)
         {
+            // Character columns compare as under SQL Server's usual collation: without case and trailing spaces.
+            db.CreateCollation("TSQL", (x, y) => string.Compare(x.TrimEnd(' '), y.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
             db.CreateFunction<object, object>("__objname", name => name == null ? null : ObjectKey(name.ToString()), true);
             db.CreateFunction<string, long, long>("__objid", (name, kind) => ObjectId(name, kind), true);
             db.CreateFunction<object, object, object>("__objprop", (id, property) =>
@@ -189,7 +191,7 @@ CREATE TEMP VIEW syscolumns AS
             string name = TSqlTranslator.ObjectName(select.Into);
             List<string> columns = new List<string>();
             for (int i = 0; i < table.Columns.Count; i++)
-                columns.Add(TSqlTranslator.Quote(table.Columns[i].ColumnName) + " " + sqlTypes[i] + (TSqlTranslator.IsText(sqlTypes[i]) ? " COLLATE NOCASE" : string.Empty));
+                columns.Add(TSqlTranslator.Quote(table.Columns[i].ColumnName) + " " + sqlTypes[i] + (TSqlTranslator.IsText(sqlTypes[i]) ? " COLLATE TSQL" : string.Empty));
             NonQuery(TSqlTranslator.CreateTableText(name, columns), new string[0], variables);
             if (name.StartsWith("##")) _connection.GlobalTempTables.Add(name);
 

@@ -238,7 +238,7 @@ namespace System.Data.SqlClient
                 if (column.IdentityOptions != null || column.ComputedColumnExpression != null) throw Unsupported(column);
                 string type = TypeName(column.DataType);
                 StringBuilder text = new StringBuilder(Quote(column.ColumnIdentifier.Value)).Append(' ').Append(type);
-                if (IsText(type)) text.Append(" COLLATE NOCASE");
+                if (IsText(type)) text.Append(" COLLATE TSQL");
                 foreach (ConstraintDefinition constraint in column.Constraints)
                 {
                     if (constraint is NullableConstraintDefinition n) text.Append(n.Nullable ? " NULL" : " NOT NULL");
@@ -264,7 +264,7 @@ namespace System.Data.SqlClient
             return (local ? "CREATE TEMP TABLE " : "CREATE TABLE ") + Quote(name) + " (" + string.Join(", ", columns) + ")";
         }
 
-        // Character and uniqueidentifier columns compare without case, as under SQL Server's usual collation.
+        // Character and uniqueidentifier columns take the TSQL collation (see TSqlEngine.Prepare).
         public static bool IsText(string type)
         {
             string t = type.Split('(')[0];
