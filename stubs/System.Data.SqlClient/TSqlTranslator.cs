@@ -344,6 +344,8 @@ namespace System.Data.SqlClient
                     return Cast(Expr(c.Parameter), TypeName(c.DataType));
                 case FunctionCall f:
                     return Function(f);
+                case LeftFunctionCall l:
+                    return "substr(" + Expr(l.Parameters[0]) + ", 1, " + Expr(l.Parameters[1]) + ")";
                 case ScalarSubquery s:
                     return "(" + Query(s.QueryExpression) + ")";
                 default:
@@ -389,7 +391,6 @@ namespace System.Data.SqlClient
             switch (f.FunctionName.Value.ToUpperInvariant())
             {
                 case "ISNULL": return "ifnull(" + args[0] + ", " + args[1] + ")";
-                case "LEFT": return "substr(" + args[0] + ", 1, " + args[1] + ")";
                 case "LTRIM": return "ltrim(" + args[0] + ")";
                 case "RTRIM": return "rtrim(" + args[0] + ")";
                 case "GETDATE": return "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')";

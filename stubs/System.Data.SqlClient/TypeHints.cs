@@ -45,6 +45,7 @@ namespace System.Data.SqlClient
                 case IntegerLiteral _: return "int";
                 case StringLiteral s: return (s.IsNational ? "nvarchar(" : "varchar(") + Math.Max(1, s.Value.Length).ToString(CultureInfo.InvariantCulture) + ")";
                 case ParenthesisExpression p: return Of(p.Expression);
+                case LeftFunctionCall _: return "varchar(8000)";
                 case BinaryExpression b:
                     return b.BinaryExpressionType == BinaryExpressionType.Add && (IsString(b.FirstExpression) || IsString(b.SecondExpression))
                         ? "varchar(8000)" : Of(b.FirstExpression) ?? Of(b.SecondExpression);
@@ -55,7 +56,7 @@ namespace System.Data.SqlClient
                         case "GETDATE": return "datetime";
                         case "ISNULL": return Of(f.Parameters[0]) ?? Of(f.Parameters[1]);
                         case "MAX": case "MIN": return Of(f.Parameters[0]);
-                        case "LEFT": case "LTRIM": case "RTRIM": return "varchar(8000)";
+                        case "LTRIM": case "RTRIM": return "varchar(8000)";
                     }
                     return null;
                 default: return null;

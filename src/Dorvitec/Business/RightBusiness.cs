@@ -2076,7 +2076,7 @@ namespace Dorvitec.Business
                 sqlBuilder.AppendLine("INTO " + tableName);
                 sqlBuilder.AppendLine("FROM (");
                 // UNION removes duplicates, so the repeated RightCust and RightCustEdit lines give
-                // one row each, eight rows in total.
+                // one row each, seven rows in total.
                 sqlBuilder.AppendLine("      SELECT CAST('RightWare'     AS VARCHAR(50)) AS TableName, CAST(0 AS BIT) AS HaveAllRight");
                 sqlBuilder.AppendLine("      UNION");
                 sqlBuilder.AppendLine("      SELECT CAST('RightWareEdit' AS VARCHAR(50)) AS TableName, CAST(0 AS BIT) AS HaveAllRight");
