@@ -68,10 +68,8 @@ namespace System.Data.SqlClient
                 case QuerySpecification q:
                     text = Specification(q);
                     break;
-                case BinaryQueryExpression b:
-                    string op = b.BinaryQueryExpressionType == BinaryQueryExpressionType.Union ? "UNION"
-                        : b.BinaryQueryExpressionType == BinaryQueryExpressionType.Except ? "EXCEPT" : "INTERSECT";
-                    text = Member(b.FirstQueryExpression) + " " + op + (b.All ? " ALL " : " ") + Member(b.SecondQueryExpression);
+                case BinaryQueryExpression b when b.BinaryQueryExpressionType == BinaryQueryExpressionType.Union:
+                    text = Query(b.FirstQueryExpression) + (b.All ? " UNION ALL " : " UNION ") + Query(b.SecondQueryExpression);
                     break;
                 case QueryParenthesisExpression p:
                     text = Query(p.QueryExpression);
@@ -83,11 +81,6 @@ namespace System.Data.SqlClient
                 text += " ORDER BY " + string.Join(", ", query.OrderByClause.OrderByElements.Select(o =>
                     Expr(o.Expression) + (o.SortOrder == SortOrder.Descending ? " DESC" : string.Empty)));
             return text;
-        }
-
-        private string Member(QueryExpression query)
-        {
-            return query is QuerySpecification && query.OrderByClause == null ? Query(query) : "SELECT * FROM (" + Query(query) + ")";
         }
 
         private string Specification(QuerySpecification q)
@@ -133,15 +126,9 @@ namespace System.Data.SqlClient
                     return Quote(ObjectName(n.SchemaObject)) + (n.Alias != null ? " AS " + Quote(n.Alias.Value) : string.Empty);
                 case QueryDerivedTable d:
                     return "(" + Query(d.QueryExpression) + ") AS " + Quote(d.Alias.Value);
-                case QualifiedJoin j:
-                    string kind = j.QualifiedJoinType == QualifiedJoinType.Inner ? "INNER JOIN"
-                        : j.QualifiedJoinType == QualifiedJoinType.LeftOuter ? "LEFT JOIN"
-                        : j.QualifiedJoinType == QualifiedJoinType.RightOuter ? "RIGHT JOIN" : "FULL JOIN";
-                    return Table(j.FirstTableReference) + " " + kind + " " + Table(j.SecondTableReference) + " ON " + Bool(j.SearchCondition);
-                case UnqualifiedJoin u when u.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin:
-                    return Table(u.FirstTableReference) + " CROSS JOIN " + Table(u.SecondTableReference);
-                case JoinParenthesisTableReference p:
-                    return "(" + Table(p.Join) + ")";
+                case QualifiedJoin j when j.QualifiedJoinType == QualifiedJoinType.Inner || j.QualifiedJoinType == QualifiedJoinType.LeftOuter:
+                    return Table(j.FirstTableReference) + (j.QualifiedJoinType == QualifiedJoinType.Inner ? " INNER JOIN " : " LEFT JOIN ")
+                        + Table(j.SecondTableReference) + " ON " + Bool(j.SearchCondition);
                 default:
                     throw Unsupported(table);
             }
@@ -224,8 +211,6 @@ namespace System.Data.SqlClient
                 if (table is NamedTableReference n) yield return n;
                 else if (table is JoinTableReference j)
                     foreach (NamedTableReference inner in Named(new[] { j.FirstTableReference, j.SecondTableReference })) yield return inner;
-                else if (table is JoinParenthesisTableReference p)
-                    foreach (NamedTableReference inner in Named(new[] { p.Join })) yield return inner;
             }
         }
 
@@ -268,7 +253,7 @@ namespace System.Data.SqlClient
         public static bool IsText(string type)
         {
             string t = type.Split('(')[0];
-            return t.EndsWith("char") || t.EndsWith("text") || t == "uniqueidentifier" || t == "sysname";
+            return t == "varchar" || t == "nvarchar" || t == "uniqueidentifier";
         }
 
         public string Bool(BooleanExpression e)
@@ -289,8 +274,7 @@ namespace System.Data.SqlClient
                     return Expr(i.Expression) + (i.NotDefined ? " NOT IN (" : " IN (")
                         + (i.Subquery != null ? Query(i.Subquery.QueryExpression) : string.Join(", ", i.Values.Select(Expr))) + ")";
                 case LikePredicate l:
-                    return Expr(l.FirstExpression) + (l.NotDefined ? " NOT LIKE " : " LIKE ") + Expr(l.SecondExpression)
-                        + (l.EscapeExpression != null ? " ESCAPE " + Expr(l.EscapeExpression) : string.Empty);
+                    return Expr(l.FirstExpression) + (l.NotDefined ? " NOT LIKE " : " LIKE ") + Expr(l.SecondExpression);
                 case ExistsPredicate x:
                     return "EXISTS (" + Query(x.Subquery.QueryExpression) + ")";
                 default:
@@ -303,8 +287,7 @@ namespace System.Data.SqlClient
             switch (type)
             {
                 case BooleanComparisonType.Equals: return "=";
-                case BooleanComparisonType.NotEqualToBrackets:
-                case BooleanComparisonType.NotEqualToExclamation: return "<>";
+                case BooleanComparisonType.NotEqualToBrackets: return "<>";
                 case BooleanComparisonType.GreaterThan: return ">";
                 case BooleanComparisonType.LessThan: return "<";
                 case BooleanComparisonType.GreaterThanOrEqualTo: return ">=";
@@ -324,8 +307,6 @@ namespace System.Data.SqlClient
                     return Parts(c.MultiPartIdentifier.Identifiers);
                 case IntegerLiteral i:
                     return i.Value;
-                case NumericLiteral n:
-                    return n.Value;
                 case StringLiteral s:
                     return "'" + s.Value.Replace("'", "''") + "'";
                 case NullLiteral _:
@@ -336,10 +317,10 @@ namespace System.Data.SqlClient
                     return "@" + key;
                 case ParenthesisExpression p:
                     return "(" + Expr(p.Expression) + ")";
-                case UnaryExpression u when u.UnaryExpressionType == UnaryExpressionType.Negative:
-                    return "-" + Expr(u.Expression);
-                case BinaryExpression b:
-                    return "(" + Expr(b.FirstExpression) + " " + Operator(b) + " " + Expr(b.SecondExpression) + ")";
+                case BinaryExpression b when b.BinaryExpressionType == BinaryExpressionType.Add:
+                    // T-SQL's + joins strings.
+                    return "(" + Expr(b.FirstExpression) + (TypeHints.IsString(b.FirstExpression) || TypeHints.IsString(b.SecondExpression) ? " || " : " + ")
+                        + Expr(b.SecondExpression) + ")";
                 case CastCall c:
                     return Cast(Expr(c.Parameter), TypeName(c.DataType));
                 case FunctionCall f:
@@ -353,29 +334,14 @@ namespace System.Data.SqlClient
             }
         }
 
-        private static string Operator(BinaryExpression b)
-        {
-            switch (b.BinaryExpressionType)
-            {
-                case BinaryExpressionType.Add: return TypeHints.IsString(b.FirstExpression) || TypeHints.IsString(b.SecondExpression) ? "||" : "+";
-                case BinaryExpressionType.Subtract: return "-";
-                case BinaryExpressionType.Multiply: return "*";
-                case BinaryExpressionType.Divide: return "/";
-                case BinaryExpressionType.Modulo: return "%";
-                default: throw Unsupported(b);
-            }
-        }
-
         private static string Cast(string value, string type)
         {
             string baseType = type.Split('(')[0];
             switch (baseType)
             {
                 case "bit": return "(CAST(" + value + " AS INTEGER) <> 0)";
-                case "int": case "smallint": case "tinyint": case "bigint": return "CAST(" + value + " AS INTEGER)";
-                case "decimal": case "numeric": case "money": case "float": case "real": return "CAST(" + value + " AS REAL)";
+                case "int": return "CAST(" + value + " AS INTEGER)";
                 case "uniqueidentifier": return "upper(CAST(" + value + " AS TEXT))";
-                case "datetime": return "CAST(" + value + " AS TEXT)";
             }
             if (!IsText(type)) throw new NotSupportedException("The SQL Server stand-in does not cast to " + type + ".");
             // VARCHAR(n) keeps the first n characters, as SQL Server does.
@@ -385,18 +351,16 @@ namespace System.Data.SqlClient
 
         private string Function(FunctionCall f)
         {
-            if (f.CallTarget != null || f.OverClause != null) throw Unsupported(f);
+            if (f.CallTarget != null || f.OverClause != null || f.UniqueRowFilter == UniqueRowFilter.Distinct) throw Unsupported(f);
             List<string> args = f.Parameters.Select(Expr).ToList();
-            string distinct = f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : string.Empty;
             switch (f.FunctionName.Value.ToUpperInvariant())
             {
                 case "ISNULL": return "ifnull(" + args[0] + ", " + args[1] + ")";
                 case "LTRIM": return "ltrim(" + args[0] + ")";
                 case "RTRIM": return "rtrim(" + args[0] + ")";
                 case "GETDATE": return "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')";
-                case "COUNT": return "count(" + distinct + args[0] + ")";
+                case "COUNT": return "count(" + args[0] + ")";
                 case "MAX": return "max(" + args[0] + ")";
-                case "MIN": return "min(" + args[0] + ")";
                 case "OBJECT_ID": return "(SELECT \"__so\".id FROM sysobjects AS \"__so\" WHERE \"__so\".name = __objname(" + args[0] + ") COLLATE NOCASE)";
                 case "OBJECTPROPERTY": return "__objprop(" + args[0] + ", " + args[1] + ")";
                 default: throw Unsupported(f);

@@ -55,7 +55,7 @@ namespace System.Data.SqlClient
                         case "COUNT": return "int";
                         case "GETDATE": return "datetime";
                         case "ISNULL": return Of(f.Parameters[0]) ?? Of(f.Parameters[1]);
-                        case "MAX": case "MIN": return Of(f.Parameters[0]);
+                        case "MAX": return Of(f.Parameters[0]);
                         case "LTRIM": case "RTRIM": return "varchar(8000)";
                     }
                     return null;
@@ -75,17 +75,15 @@ namespace System.Data.SqlClient
             switch (sqlType?.Split('(')[0].Trim().ToLowerInvariant())
             {
                 case "bit": return typeof(bool);
-                case "tinyint": return typeof(byte);
                 case "smallint": return typeof(short);
                 case "int": return typeof(int);
                 case "bigint": return typeof(long);
-                case "decimal": case "numeric": case "money": case "smallmoney": return typeof(decimal);
+                case "decimal": return typeof(decimal);
                 case "float": return typeof(double);
-                case "real": return typeof(float);
-                case "datetime": case "smalldatetime": case "date": case "datetime2": return typeof(DateTime);
+                case "datetime": return typeof(DateTime);
                 case "uniqueidentifier": return typeof(Guid);
-                case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext": case "sysname": return typeof(string);
-                case "binary": case "varbinary": case "image": return typeof(byte[]);
+                case "varchar": case "nvarchar": return typeof(string);
+                case "varbinary": return typeof(byte[]);
                 default: return null;
             }
         }
@@ -94,12 +92,11 @@ namespace System.Data.SqlClient
         public static string SqlType(Type type)
         {
             if (type == typeof(bool)) return "bit";
-            if (type == typeof(byte)) return "tinyint";
             if (type == typeof(short)) return "smallint";
             if (type == typeof(int)) return "int";
             if (type == typeof(long)) return "bigint";
             if (type == typeof(decimal)) return "decimal(18,4)";
-            if (type == typeof(double) || type == typeof(float)) return "float";
+            if (type == typeof(double)) return "float";
             if (type == typeof(DateTime)) return "datetime";
             if (type == typeof(Guid)) return "uniqueidentifier";
             if (type == typeof(byte[])) return "varbinary(max)";

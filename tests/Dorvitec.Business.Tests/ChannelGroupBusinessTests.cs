@@ -106,6 +106,21 @@ namespace Dorvitec.Business.Tests
         }
 
         [Fact]
+        public void Save_RollsEverythingBackWhenAStatementFails()
+        {
+            Group("CR_G");
+            DataSet ds = ChannelGroupBusiness.SelectByGroupID("CR_G");
+            ds.Tables["ChannelGroup"].Rows[0]["GroupName"] = "changed";
+            ds.Tables["ChannelGroupWare"].Columns.Remove("Warehouse_No");
+
+            Assert.ThrowsAny<Exception>(() => ChannelGroupBusiness.Save(ds, "CR_G"));
+
+            DataSet kept = ChannelGroupBusiness.SelectByGroupID("CR_G");
+            Assert.Equal("CR_G", kept.Tables["ChannelGroup"].Rows[0]["GroupName"]);
+            Assert.Equal(new[] { "CR_G_ChannelGroupCompany" }, Column(kept.Tables["ChannelGroupCompany"], "Company_ID"));
+        }
+
+        [Fact]
         public void Save_WithoutAHeaderRowSavesNothing()
         {
             Catalog.Sql("INSERT INTO ChannelGroupCompany (GroupID, Company_ID) VALUES ('CN_G', 'KEPT')");

@@ -134,6 +134,25 @@ namespace Dorvitec.Business.Tests
         }
 
         [Fact]
+        public void Save_RollsEverythingBackWhenAStatementFails()
+        {
+            DataSet ds = NewUser("SR_U");
+            AddRow(ds.Tables["RightCompany"], "UserNo", "SR_U", "Company_ID", "CO1");
+            RightBusiness.Save(ds, "SR_U");
+
+            DataSet changed = RightBusiness.SelectByUserNo("SR_U");
+            changed.Tables["Right"].Rows[0]["UserName"] = "changed";
+            changed.Tables["Right"].Rows[0]["Password"] = "pw";
+            changed.Tables["RightCompany"].Rows.Clear();
+            changed.Tables["RightSupply"].Columns.Remove("Supply_No");
+            Assert.ThrowsAny<Exception>(() => RightBusiness.Save(changed, "SR_U"));
+
+            DataSet kept = RightBusiness.SelectByUserNo("SR_U");
+            Assert.Equal("Name SR_U", kept.Tables["Right"].Rows[0]["UserName"]);
+            Assert.Equal(new[] { "CO1" }, Column(kept.Tables["RightCompany"], "Company_ID"));
+        }
+
+        [Fact]
         public void ChangePassword_ChecksTheOldOneAndKeepsTwoHistoryRows()
         {
             RightBusiness.Save(NewUser("CP_U", "Password", "old"), "CP_U");
