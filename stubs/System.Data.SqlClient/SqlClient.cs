@@ -176,10 +176,9 @@ namespace System.Data.SqlClient
                 throw new InvalidOperationException("The command requires the transaction of its connection when the connection is in a pending local transaction.");
             TSqlEngine engine = new TSqlEngine(Connection);
             results = engine.Results;
-            if (CommandType == CommandType.StoredProcedure)
-                engine.ExecuteProcedure(CommandText, _parameters.Cast<SqlParameter>().ToDictionary(p => TSqlEngine.VariableKey(p.ParameterName), p => p.Value));
-            else
-                engine.ExecuteBatch(CommandText, _parameters.Cast<SqlParameter>().ToDictionary(p => TSqlEngine.VariableKey(p.ParameterName), p => p.Value));
+            Dictionary<string, object> parameters = _parameters.Cast<SqlParameter>().ToDictionary(p => TSqlEngine.VariableKey(p.ParameterName), p => p.Value);
+            if (CommandType == CommandType.StoredProcedure) engine.ExecuteProcedure(CommandText, parameters);
+            else engine.ExecuteBatch(CommandText, parameters);
             return engine.RowsAffected;
         }
     }
