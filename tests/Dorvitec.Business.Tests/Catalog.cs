@@ -57,6 +57,20 @@ namespace Dorvitec.Business.Tests
             Sql("DELETE FROM Options WHERE Name = @p0 INSERT INTO Options (Name, Data) VALUES (@p0, @p1)", name, data);
         }
 
+        /// <summary>Runs the action with the option set to "1", then sets it back to "0".</summary>
+        public static void WithOption(string name, Action action)
+        {
+            Option(name, "1");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Option(name, "0");
+            }
+        }
+
         private static DataAccess.CommandStruct Command(DataAccess da, string sql, object[] values)
         {
             DataAccess.CommandStruct cs = new DataAccess.CommandStruct();

@@ -48,16 +48,11 @@ namespace Dorvitec.Business.Tests
 
             Assert.Equal(new[] { "CF_A1", "CF_B1" }, Column(ChannelGroupBusiness.Find(Conditions("groupid", "F_")).Tables["ChannelGroup"], "GroupID"));
             Assert.Equal(new[] { "CF_B1" }, Column(ChannelGroupBusiness.Find(Conditions("groupid", "CF_", "GroupName", " OUT ")).Tables[0], "GroupID"));
-            Catalog.Option("IsRightControl", "1");
-            try
+            Catalog.WithOption("IsRightControl", () =>
             {
                 Assert.Equal(new[] { "CF_A1" }, Column(ChannelGroupBusiness.Find(Conditions("__UserNo", "CF_U", "groupid", "CF_")).Tables[0], "GroupID"));
                 Assert.Equal(2, ChannelGroupBusiness.Find(Conditions("__UserNo", "SYSTEM", "groupid", "CF_")).Tables[0].Rows.Count);
-            }
-            finally
-            {
-                Catalog.Option("IsRightControl", "0");
-            }
+            });
         }
 
         [Fact]

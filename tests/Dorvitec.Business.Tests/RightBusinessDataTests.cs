@@ -144,16 +144,8 @@ namespace Dorvitec.Business.Tests
             Catalog.Sql("INSERT INTO [Right] (UserNo, UserName, OrganizationID) VALUES ('OT_R', 'r', @p0), ('OT_K', 'k', @p1)", root, child);
             Catalog.Sql("INSERT INTO ChannelGroup (GroupID, GroupName, OrganizationID) VALUES ('OT_G', 'g', @p0), ('OT_H', 'h', @p1)", root, child);
 
-            Catalog.Option("IsRightControl", "1");
-            DataSet scoped;
-            try
-            {
-                scoped = RightBusiness.GetChannelAndUserByOrganization("OT_R");
-            }
-            finally
-            {
-                Catalog.Option("IsRightControl", "0");
-            }
+            DataSet scoped = null;
+            Catalog.WithOption("IsRightControl", () => scoped = RightBusiness.GetChannelAndUserByOrganization("OT_R"));
             DataTable channels = scoped.Tables["channelTable"];
             Assert.Equal(new[] { "OT_G" }, Column(channels, "GroupID"));
             Assert.Equal(new object[] { 10000, 0 }, new[] { channels.Rows[0]["ID"], channels.Rows[0]["PID"] });

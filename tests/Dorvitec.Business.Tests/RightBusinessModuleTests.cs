@@ -50,18 +50,13 @@ namespace Dorvitec.Business.Tests
             Assert.Equal(true, plain.Rows.Cast<DataRow>().Single(r => (string)r["ModuleID"] == "Abase")["MODIFY"]);
             Assert.Equal(false, plain.Rows.Cast<DataRow>().Single(r => (string)r["ModuleID"] == "PosVIP")["MODIFY"]);
 
-            Catalog.Option("AccessRightCompatibleVB", "1");
-            try
+            Catalog.WithOption("AccessRightCompatibleVB", () =>
             {
                 DataTable vb = RightBusiness.SelectRightAddByUserNo("MR_U", "EIP").Tables["RightAdd"];
                 Assert.All(Column(vb, "ModuleID"), id => Assert.StartsWith("Eip_", id));
                 Assert.Equal(true, vb.Rows.Cast<DataRow>().Single(r => (string)r["ModuleID"] == "Eip_PosVIP")["MODIFY"]);
                 Assert.Equal(false, vb.Rows.Cast<DataRow>().Single(r => (string)r["ModuleID"] == "Eip_Abase")["MODIFY"]);
-            }
-            finally
-            {
-                Catalog.Option("AccessRightCompatibleVB", "0");
-            }
+            });
         }
 
         [Fact]

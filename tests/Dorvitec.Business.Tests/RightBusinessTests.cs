@@ -33,17 +33,12 @@ namespace Dorvitec.Business.Tests
             Assert.Equal(new[] { "FD_B", "FD_C" }, Column(RightBusiness.Find(Conditions("__UserNo", "SYSTEM", "rightgroup", "FD_G1,FD_G2")).Tables[0], "UserNo"));
             Assert.Equal(3, RightBusiness.Find(Conditions("__UserNo", "FD_A", "userno", "FD_")).Tables[0].Rows.Count);
 
-            Catalog.Option("IsRightControl", "1");
-            try
+            Catalog.WithOption("IsRightControl", () =>
             {
                 Assert.Equal(new[] { "FD_A", "FD_B" }, Column(RightBusiness.Find(Conditions("__UserNo", "FD_A", "userno", "FD_")).Tables[0], "UserNo"));
                 Assert.Equal(new[] { "FD_B" }, Column(RightBusiness.Find(Conditions("__UserNo", "FD_B", "userno", "FD_")).Tables[0], "UserNo"));
                 Assert.Equal(3, RightBusiness.Find(Conditions("__UserNo", "SYSTEM", "userno", "FD_")).Tables[0].Rows.Count);
-            }
-            finally
-            {
-                Catalog.Option("IsRightControl", "0");
-            }
+            });
         }
 
         [Fact]

@@ -39,16 +39,11 @@ namespace Dorvitec.Business.Tests
 
             Assert.Equal(new[] { "GF_A1", "GF_B1" }, Column(RightGroupBusiness.Find(Conditions("groupid", " F_ ")).Tables["GroupRight"], "GroupID"));
             Assert.Equal(new[] { "GF_B1" }, Column(RightGroupBusiness.Find(Conditions("GroupID", "GF_", "groupname", "toc")).Tables[0], "GroupID"));
-            Catalog.Option("IsRightControl", "1");
-            try
+            Catalog.WithOption("IsRightControl", () =>
             {
                 Assert.Equal(new[] { "GF_A1" }, Column(RightGroupBusiness.Find(Conditions("__UserNo", "GF_U", "groupid", "GF_")).Tables[0], "GroupID"));
                 Assert.Equal(2, RightGroupBusiness.Find(Conditions("__UserNo", "SYSTEM", "groupid", "GF_")).Tables[0].Rows.Count);
-            }
-            finally
-            {
-                Catalog.Option("IsRightControl", "0");
-            }
+            });
             Assert.Equal(2, RightGroupBusiness.Find(Conditions("__UserNo", "GF_U", "groupid", "GF_")).Tables[0].Rows.Count);
         }
 
