@@ -38,7 +38,6 @@ namespace System.Data.SqlClient
                 {
                     case "isusertable": return kind == 1 ? 1L : 0L;
                     case "isprocedure": return kind == 2 ? 1L : 0L;
-                    case "isview": return kind == 3 ? 1L : 0L;
                     default: return null;
                 }
             }, true);
@@ -47,11 +46,10 @@ namespace System.Data.SqlClient
                 cmd.CommandText = @"PRAGMA journal_mode = WAL;
 CREATE TABLE IF NOT EXISTS __procedures (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT NOT NULL);
 CREATE TEMP VIEW sysobjects AS
-  SELECT __objid(name, CASE type WHEN 'table' THEN 1 ELSE 3 END) AS id, name,
-         CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype
+  SELECT __objid(name, 1) AS id, name, 'U' AS type
   FROM main.sqlite_master
-  WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite!_%' ESCAPE '!' AND name NOT LIKE '!_!_%' ESCAPE '!' AND name NOT LIKE '#%'
-  UNION ALL SELECT __objid(name, 2), name, 'P', 'P' FROM main.__procedures;
+  WHERE type = 'table' AND name NOT LIKE 'sqlite!_%' ESCAPE '!' AND name NOT LIKE '!_!_%' ESCAPE '!' AND name NOT LIKE '#%'
+  UNION ALL SELECT __objid(name, 2), name, 'P' FROM main.__procedures;
 CREATE TEMP VIEW ""sys.objects"" AS SELECT id AS object_id, name, type FROM sysobjects;
 CREATE TEMP VIEW syscolumns AS
   SELECT __objid(m.name, 1) AS id, p.name COLLATE NOCASE AS name
@@ -66,7 +64,7 @@ CREATE TEMP VIEW syscolumns AS
             return last.StartsWith("[") && last.EndsWith("]") ? last.Substring(1, last.Length - 2) : last;
         }
 
-        // A stable object id: a hash of the name, with the kind (1 table, 2 procedure, 3 view) in its low bits.
+        // A stable object id: a hash of the name, with the kind (1 table, 2 procedure) in its low bits.
         private static long ObjectId(string name, long kind)
         {
             uint hash = 2166136261;
