@@ -134,8 +134,9 @@ CREATE TEMP VIEW syscolumns AS
                     int count = NonQuery(Translate(t => t.Statement(statement), out HashSet<string> dmlVariables), dmlVariables, variables);
                     RowsAffected = Math.Max(RowsAffected, 0) + count;
                     break;
-                case CreateTableStatement _:
+                case CreateTableStatement create:
                     NonQuery(Translate(t => t.Statement(statement), out HashSet<string> none), none, variables);
+                    Created(TSqlTranslator.ObjectName(create.SchemaObjectName));
                     break;
                 default:
                     throw TSqlTranslator.Unsupported(statement);
@@ -191,13 +192,19 @@ CREATE TEMP VIEW syscolumns AS
             for (int i = 0; i < table.Columns.Count; i++)
                 columns.Add(TSqlTranslator.Quote(table.Columns[i].ColumnName) + " " + sqlTypes[i] + (TSqlTranslator.IsText(sqlTypes[i]) ? " COLLATE TSQL" : string.Empty));
             NonQuery(TSqlTranslator.CreateTableText(name, columns), new string[0], variables);
-            if (name.StartsWith("##")) _connection.GlobalTempTables.Add(name);
+            Created(name);
 
             string[] keys = Enumerable.Range(0, table.Columns.Count).Select(i => "p" + i).ToArray();
             string insert = "INSERT INTO " + TSqlTranslator.Quote(name) + " VALUES (" + string.Join(", ", keys.Select(k => "@" + k)) + ")";
             foreach (DataRow row in table.Rows)
                 NonQuery(insert, keys, keys.Select((k, i) => new { k, v = TypeHints.ToSqlite(row[i]) }).ToDictionary(x => x.k, x => x.v));
             RowsAffected = Math.Max(RowsAffected, 0) + table.Rows.Count;
+        }
+
+        // A ## table lives until the connection that made it closes.
+        private void Created(string table)
+        {
+            if (table.StartsWith("##")) _connection.GlobalTempTables.Add(table);
         }
 
         // Runs a SELECT and reads its rows into a table whose columns have the types SQL Server would give.
