@@ -163,12 +163,11 @@ namespace Dorvitec.DB
         private static string SqlType(Type type)
         {
             if (type == typeof(bool)) return "bit";
-            if (type == typeof(byte)) return "tinyint";
             if (type == typeof(short)) return "smallint";
             if (type == typeof(int)) return "int";
             if (type == typeof(long)) return "bigint";
             if (type == typeof(decimal)) return "decimal(18,4)";
-            if (type == typeof(double) || type == typeof(float)) return "float";
+            if (type == typeof(double)) return "float";
             if (type == typeof(DateTime)) return "datetime";
             if (type == typeof(Guid)) return "uniqueidentifier";
             return "nvarchar(4000)";
