@@ -25,7 +25,7 @@ namespace Dorvitec.Business.Tests
         public void Delete_RemovesTheUserAndAllTheUsersRights()
         {
             Catalog.Sql("INSERT INTO [Right] (UserNo) VALUES ('DL_U')");
-            string[] tables = { "RightGroup", "RightAdd", "RightCompany", "RightWare", "RightWareEdit", "RightCustEdit", "RightRepOffice", "RightChannelGroup" };
+            string[] tables = { "RightGroup", "RightAdd", "RightCompany", "RightWare", "RightWareEdit", "RightCustEdit", "RightRepOffice", "RightChannelGroup", "RightCostAccount", "RightCostAccountEdit" };
             Catalog.Sql("INSERT INTO RightGroup (UserNo, GroupID) VALUES ('DL_U', 'g')");
             Catalog.Sql("INSERT INTO RightAdd (UserNo, ModuleID) VALUES ('DL_U', 'm')");
             Catalog.Sql("INSERT INTO RightCompany (UserNo, Company_ID) VALUES ('DL_U', 'c')");
@@ -34,6 +34,8 @@ namespace Dorvitec.Business.Tests
             Catalog.Sql("INSERT INTO RightCustEdit (UserNo, Customer_ID) VALUES ('DL_U', 'k')");
             Catalog.Sql("INSERT INTO RightRepOffice (UserNo, RepOffice_ID) VALUES ('DL_U', 'r')");
             Catalog.Sql("INSERT INTO RightChannelGroup (UserNo, GroupID) VALUES ('DL_U', 'cg')");
+            Catalog.Sql("INSERT INTO RightCostAccount (UserNo, CostAccountNo) VALUES ('DL_U', 'a')");
+            Catalog.Sql("INSERT INTO RightCostAccountEdit (UserNo, CostAccountNo) VALUES ('DL_U', 'a')");
 
             RightBusiness.Delete("DL_U");
 

@@ -1354,6 +1354,8 @@ namespace Dorvitec.Business
             sqlBuilder.AppendLine("DELETE FROM [RightSupply] WHERE UserNo = @UserNo");
             sqlBuilder.AppendLine("DELETE FROM [RightMaterial_Type] WHERE UserNo = @UserNo");
             sqlBuilder.AppendLine("DELETE FROM [RightStore] WHERE UserNo = @UserNo");
+            sqlBuilder.AppendLine("DELETE FROM [RightCostAccount] WHERE UserNo = @UserNo");
+            sqlBuilder.AppendLine("DELETE FROM [RightCostAccountEdit] WHERE UserNo = @UserNo");
             sqlBuilder.AppendLine(@"IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[RightCustEdit]') AND type in (N'U'))");
             sqlBuilder.AppendLine("     DELETE FROM [RightWareEdit] WHERE UserNo = @UserNo");
             sqlBuilder.AppendLine(@"IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[RightCustEdit]') AND type in (N'U'))");
