@@ -42,16 +42,16 @@ namespace Dorvitec.Business.Tests
         [Fact]
         public void Find_MatchesAnywhereAndKeepsToTheCallersOrganisation()
         {
-            Guid mine = Organization("CF mine", null, 0), other = Organization("CF other", null, 0);
-            Catalog.Sql("INSERT INTO ChannelGroup (GroupID, GroupName, OrganizationID) VALUES ('CF_A1', 'North', @p0), ('CF_B1', 'South', @p1)", mine, other);
+            Guid mine = Organization("CF mine", null, 0), other = Organization("CF other", null, 0), below = Organization("CF below", mine, 1);
+            Catalog.Sql("INSERT INTO ChannelGroup (GroupID, GroupName, OrganizationID) VALUES ('CF_A1', 'North', @p0), ('CF_B1', 'South', @p1), ('CF_A2', 'Nord', @p2)", mine, other, below);
             Catalog.Sql("INSERT INTO [Right] (UserNo, OrganizationID) VALUES ('CF_U', @p0)", mine);
 
-            Assert.Equal(new[] { "CF_A1", "CF_B1" }, Column(ChannelGroupBusiness.Find(Conditions("groupid", "F_")).Tables["ChannelGroup"], "GroupID"));
+            Assert.Equal(new[] { "CF_A1", "CF_B1", "CF_A2" }, Column(ChannelGroupBusiness.Find(Conditions("groupid", "F_")).Tables["ChannelGroup"], "GroupID"));
             Assert.Equal(new[] { "CF_B1" }, Column(ChannelGroupBusiness.Find(Conditions("groupid", "CF_", "GroupName", " OUT ")).Tables[0], "GroupID"));
             Catalog.WithOption("IsRightControl", () =>
             {
-                Assert.Equal(new[] { "CF_A1" }, Column(ChannelGroupBusiness.Find(Conditions("__UserNo", "CF_U", "groupid", "CF_")).Tables[0], "GroupID"));
-                Assert.Equal(2, ChannelGroupBusiness.Find(Conditions("__UserNo", "SYSTEM", "groupid", "CF_")).Tables[0].Rows.Count);
+                Assert.Equal(new[] { "CF_A1", "CF_A2" }, Column(ChannelGroupBusiness.Find(Conditions("__UserNo", "CF_U", "groupid", "CF_")).Tables[0], "GroupID"));
+                Assert.Equal(3, ChannelGroupBusiness.Find(Conditions("__UserNo", "SYSTEM", "groupid", "CF_")).Tables[0].Rows.Count);
             });
         }
 

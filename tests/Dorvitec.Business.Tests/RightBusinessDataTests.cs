@@ -66,6 +66,12 @@ namespace Dorvitec.Business.Tests
             Assert.False(RightBusiness.IsChildUser("IC_C", "IC_C2"));
             Assert.False(RightBusiness.IsChildUser("IC_Z", "IC_P"));
             Assert.False(RightBusiness.IsChildUser("IC_N", "IC_P"));
+
+            // A parent channel that is its own parent: the walk still ends.
+            Catalog.Sql("INSERT INTO Customer (Customer_ID, ParentChannelID) VALUES ('IC_S', 'IC_S'), ('IC_SC', 'IC_S')");
+            Catalog.Sql("INSERT INTO [Right] (UserNo, ChannelID) VALUES ('IC_US', 'IC_S'), ('IC_USC', 'IC_SC')");
+            System.Threading.Tasks.Task<bool> call = System.Threading.Tasks.Task.Run(() => RightBusiness.IsChildUser("IC_USC", "IC_US"));
+            Assert.True(call.Wait(TimeSpan.FromSeconds(10)) && call.Result);
         }
 
         [Fact]
@@ -149,8 +155,9 @@ namespace Dorvitec.Business.Tests
             DataSet scoped = null;
             Catalog.WithOption("IsRightControl", () => scoped = RightBusiness.GetChannelAndUserByOrganization("OT_R"));
             DataTable channels = scoped.Tables["channelTable"];
-            Assert.Equal(new[] { "OT_G" }, Column(channels, "GroupID"));
+            Assert.Equal(new[] { "OT_G", "OT_H" }, Column(channels, "GroupID"));
             Assert.Equal(new object[] { 10000, 0 }, new[] { channels.Rows[0]["ID"], channels.Rows[0]["PID"] });
+            Assert.Equal(new object[] { 10001, 10000 }, new[] { channels.Rows[1]["ID"], channels.Rows[1]["PID"] });
             DataTable users = scoped.Tables["userTable"];
             Assert.Equal(new[] { "OT_R", "OT_K" }, Column(users, "UserNo"));
             Assert.Equal(new object[] { 20000, 0 }, new[] { users.Rows[0]["ID"], users.Rows[0]["PID"] });

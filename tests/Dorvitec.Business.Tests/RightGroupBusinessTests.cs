@@ -33,18 +33,18 @@ namespace Dorvitec.Business.Tests
         [Fact]
         public void Find_MatchesAnywhereAndKeepsToTheCallersOrganisation()
         {
-            Guid mine = Organization("GF mine", null, 0), other = Organization("GF other", null, 0);
-            Catalog.Sql("INSERT INTO GroupRight (GroupID, GroupName, OrganizationID) VALUES ('GF_A1', 'Sales', @p0), ('GF_B1', 'Stock', @p1)", mine, other);
+            Guid mine = Organization("GF mine", null, 0), other = Organization("GF other", null, 0), below = Organization("GF below", mine, 1);
+            Catalog.Sql("INSERT INTO GroupRight (GroupID, GroupName, OrganizationID) VALUES ('GF_A1', 'Sales', @p0), ('GF_B1', 'Stock', @p1), ('GF_A2', 'Sale', @p2)", mine, other, below);
             Catalog.Sql("INSERT INTO [Right] (UserNo, OrganizationID) VALUES ('GF_U', @p0)", mine);
 
-            Assert.Equal(new[] { "GF_A1", "GF_B1" }, Column(RightGroupBusiness.Find(Conditions("groupid", " F_ ")).Tables["GroupRight"], "GroupID"));
+            Assert.Equal(new[] { "GF_A1", "GF_B1", "GF_A2" }, Column(RightGroupBusiness.Find(Conditions("groupid", " F_ ")).Tables["GroupRight"], "GroupID"));
             Assert.Equal(new[] { "GF_B1" }, Column(RightGroupBusiness.Find(Conditions("GroupID", "GF_", "groupname", "toc")).Tables[0], "GroupID"));
             Catalog.WithOption("IsRightControl", () =>
             {
-                Assert.Equal(new[] { "GF_A1" }, Column(RightGroupBusiness.Find(Conditions("__UserNo", "GF_U", "groupid", "GF_")).Tables[0], "GroupID"));
-                Assert.Equal(2, RightGroupBusiness.Find(Conditions("__UserNo", "SYSTEM", "groupid", "GF_")).Tables[0].Rows.Count);
+                Assert.Equal(new[] { "GF_A1", "GF_A2" }, Column(RightGroupBusiness.Find(Conditions("__UserNo", "GF_U", "groupid", "GF_")).Tables[0], "GroupID"));
+                Assert.Equal(3, RightGroupBusiness.Find(Conditions("__UserNo", "SYSTEM", "groupid", "GF_")).Tables[0].Rows.Count);
             });
-            Assert.Equal(2, RightGroupBusiness.Find(Conditions("__UserNo", "GF_U", "groupid", "GF_")).Tables[0].Rows.Count);
+            Assert.Equal(3, RightGroupBusiness.Find(Conditions("__UserNo", "GF_U", "groupid", "GF_")).Tables[0].Rows.Count);
         }
 
         [Fact]
@@ -112,7 +112,7 @@ namespace Dorvitec.Business.Tests
         public void SelectGroupRightByGroupID_ListsAllModulesForSystemAndTheUsersOtherwise()
         {
             Catalog.Sql("INSERT INTO GroupRightAdd (GroupID, ModuleID, Post) VALUES ('GG_G', 'PosVIP', 1)");
-            Catalog.Sql("INSERT INTO RightAdd (UserNo, ModuleID) VALUES ('GG_U', 'PosVIP')");
+            Catalog.Sql("INSERT INTO RightAdd (UserNo, ModuleID, ReadRec) VALUES ('GG_U', 'PosVIP', 1), ('GG_U', 'VipGrade', 0)");
 
             DataTable system = RightGroupBusiness.SelectGroupRightByGroupID("system", "GG_G").Tables["GroupRightAdd"];
             Assert.Equal(new[] { "Abase", "PosVIP", "VipGrade", "_Base", "_Reports" }, Column(system, "ModuleID").Take(5));

@@ -130,12 +130,17 @@ namespace Dorvitec.Business
                                 if (isfiltering && isRightControl)
                                 {
                                     // A CTE has to begin the statement. This text is therefore
-                                    // kept in its own builder and placed in front of the SELECT at
-                                    // line 171. The anchor selects only the row whose ID is @ID,
-                                    // so groups match only that exact organisation.
+                                    // kept in its own builder and placed in front of the SELECT
+                                    // below. It collects the organisation @ID and all of its
+                                    // descendants; the root is excluded from the recursive step so
+                                    // that a self-parented row cannot loop.
                                     sbRootNodSql.AppendLine(@"With RootNodeCTE(id, ParentID) 
                                                                                         As ( 
                                                                                             SELECT id, ParentID FROM RightOrganization WHERE ID = @ID
+                                                                                            UNION ALL
+                                                                                            SELECT ct.id, ct.ParentID FROM RootNodeCTE
+                                                                                                 INNER JOIN RightOrganization ct  ON RootNodeCTE.id = ct.ParentID
+                                                                                            WHERE ct.id <> @ID
                                                                                             ) 
                                                                                 ");
                                     sbSql.AppendLine("     AND OrganizationID IN (SELECT id FROM RootNodeCTE)");

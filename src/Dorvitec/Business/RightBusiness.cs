@@ -1324,7 +1324,15 @@ namespace Dorvitec.Business
             cmd.CommandText = sqlBuilder.ToString();
             cmd.Parameters = parms;
             cmd.CommandType = CommandType.Text;
-            data.ExecuteNonQuery(cmd);
+            try
+            {
+                data.ExecuteNonQuery(cmd);
+            }
+            finally
+            {
+                data.Close();
+                data.ManualConnection = false;
+            }
         }
 
 
@@ -1356,7 +1364,7 @@ namespace Dorvitec.Business
             sqlBuilder.AppendLine("DELETE FROM [RightStore] WHERE UserNo = @UserNo");
             sqlBuilder.AppendLine("DELETE FROM [RightCostAccount] WHERE UserNo = @UserNo");
             sqlBuilder.AppendLine("DELETE FROM [RightCostAccountEdit] WHERE UserNo = @UserNo");
-            sqlBuilder.AppendLine(@"IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[RightCustEdit]') AND type in (N'U'))");
+            sqlBuilder.AppendLine(@"IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[RightWareEdit]') AND type in (N'U'))");
             sqlBuilder.AppendLine("     DELETE FROM [RightWareEdit] WHERE UserNo = @UserNo");
             sqlBuilder.AppendLine(@"IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[RightCustEdit]') AND type in (N'U'))");
             sqlBuilder.AppendLine("     DELETE FROM [RightCustEdit] WHERE UserNo = @UserNo");
@@ -1700,6 +1708,7 @@ namespace Dorvitec.Business
                     if (reader["Password"].ToString().Trim() != Password.Trim())
                     {
                         rightResult = null;
+                        reader.Close();
                         return null;
                     }
 
@@ -1886,6 +1895,7 @@ namespace Dorvitec.Business
                         UNION ALL
                         SELECT ct.Customer_ID, ct.ParentChannelID FROM RootNodeCTE
                             INNER JOIN Customer ct  ON RootNodeCTE.Customer_ID = ct.ParentChannelID
+                        WHERE ct.Customer_ID <> @ParentChannelID
                     )
                     
                     SELECT COUNT(0) FROM Customer
@@ -1967,8 +1977,8 @@ namespace Dorvitec.Business
                 string channelTable = "##" + Guid.NewGuid().ToString().Replace("-", "");
                 bool IsRightControl = Generic.GetOptions("IsRightControl") == "1";
                 // SYSTEM, or IsRightControl switched off, sees every channel group. Everyone else
-                // sees only the groups of their own organization. The user list below also
-                // includes descendant organizations.
+                // sees only the groups of their own organization and its descendants, and the
+                // user list below likewise.
                 if (userNo.ToUpper() == "SYSTEM" || !IsRightControl)
                 {
                     sqlBuilder.Length = 0;
@@ -1987,6 +1997,10 @@ namespace Dorvitec.Business
                     sqlBuilder.AppendLine("     SELECT A.ID, A.Organization");
                     sqlBuilder.AppendLine("     FROM RightOrganization A ");
                     sqlBuilder.AppendLine("     WHERE EXISTS(SELECT 1 FROM [Right] B WHERE B.UserNo = @UserNo AND A.ID = B.OrganizationID)");
+                    sqlBuilder.AppendLine("     UNION ALL");
+                    sqlBuilder.AppendLine("     SELECT A.ID, A.Organization ");
+                    sqlBuilder.AppendLine("     FROM RightOrganization A ");
+                    sqlBuilder.AppendLine("     INNER JOIN RightOrganizationCTE B ON A.ParentID = B.ID");
                     sqlBuilder.AppendLine(" )");
                     sqlBuilder.AppendLine("SELECT IDENTITY(INT,10000,1) AS ID, CAST(0 AS INT) AS PID, A.GroupID, A.GroupName, A.OrganizationID, B.Organization, B.ParentID");
                     sqlBuilder.AppendLine("     INTO " + channelTable);
@@ -2360,7 +2374,7 @@ namespace Dorvitec.Business
 
                     DbCommand cmd = db.GetSqlStringCommand(sqlBuilder.ToString());
                     cmd.Connection = conn;
-                    db.AddInParameter(cmd, "@LockDate", DbType.AnsiString, LockDateTime);
+                    db.AddInParameter(cmd, "@LockDate", DbType.DateTime, LockDateTime);
                     db.AddInParameter(cmd, "@UserNo", DbType.AnsiString, UserNo);
                     cmd.ExecuteNonQuery();
                 }

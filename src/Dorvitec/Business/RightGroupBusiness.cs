@@ -110,8 +110,8 @@ namespace Dorvitec.Business
                         switch (fieldName)
                         {
                             // The SYSTEM user gets no organization filter. Other users are limited
-                            // to groups of their own organization, but only when the
-                            // IsRightControl option is "1".
+                            // to groups of their own organization and those below it, but
+                            // only when the IsRightControl option is "1".
                             case "__userno":
                                 if (value.ToString() != "SYSTEM")
                                 {
@@ -123,10 +123,16 @@ namespace Dorvitec.Business
                                         {
                                             // The CTE goes into sbJoin because it must come before
                                             // the SELECT. It is put in front of sbWhere when the
-                                            // final text is built.
+                                            // final text is built. It collects the organisation
+                                            // and all of its descendants; the root is excluded
+                                            // from the recursive step so that it cannot loop.
                                             sbJoin.AppendLine("With RootNodeCTE(id, ParentID) ");
                                             sbJoin.AppendLine("As ( ");
                                             sbJoin.AppendLine("    SELECT id, ParentID FROM RightOrganization WHERE ID = @ID");
+                                            sbJoin.AppendLine("    UNION ALL");
+                                            sbJoin.AppendLine("    SELECT ct.id, ct.ParentID FROM RootNodeCTE");
+                                            sbJoin.AppendLine("         INNER JOIN RightOrganization ct  ON RootNodeCTE.id = ct.ParentID");
+                                            sbJoin.AppendLine("    WHERE ct.id <> @ID");
                                             sbJoin.AppendLine("    )");
                                             sbWhere.AppendLine("     AND OrganizationID IN (SELECT id FROM RootNodeCTE)");
                                             helper.AddInParameter(cmd, "ID", DbType.Guid, OrganizationID);
@@ -853,6 +859,7 @@ namespace Dorvitec.Business
                 strbSQL.AppendLine(" SELECT DISTINCT A.ModuleID");
                 strbSQL.AppendLine(" FROM UIModuleNet A LEFT JOIN RightAdd B ON A.ModuleID = B.ModuleID");
                 strbSQL.AppendLine(" WHERE B.UserNo = @UserNo ");
+                strbSQL.AppendLine("   AND (B.AddNew = 1 OR B.Modify = 1 OR B.DeleteRec = 1 OR B.ReadRec = 1 OR B.Post = 1)");
                 strbSQL.AppendLine();
                 strbSQL.AppendLine("SELECT  a.id, a.ParentID, a.Depth, a.ModuleID, a.ModuleName, a.isModule,a.isReport, a.VersionType, ");
                 strbSQL.AppendLine("		   ISNULL(b.AddNew, CAST(0 AS BIT)) AS AddNew,");
