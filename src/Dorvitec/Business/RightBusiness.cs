@@ -1911,13 +1911,13 @@ namespace Dorvitec.Business
 
         private static DataSet ReadUIModuleNetData(string userNo)
         {
-            string xmlInfo = string.Empty;
+            string fileName = string.Empty;
             DataSet UIModuleDS = null;
             if (AppDomain.CurrentDomain.BaseDirectory.EndsWith("\\"))
-                xmlInfo = AppDomain.CurrentDomain.BaseDirectory + "UIModuleNet.xml";
+                fileName = AppDomain.CurrentDomain.BaseDirectory + "UIModuleNet.xml";
             else
-                xmlInfo = AppDomain.CurrentDomain.BaseDirectory + "\\UIModuleNet.xml";
-            if (System.IO.File.Exists(xmlInfo))
+                fileName = AppDomain.CurrentDomain.BaseDirectory + "\\UIModuleNet.xml";
+            if (System.IO.File.Exists(fileName))
             {
                 DataSet ds = new DataSet();
                 XmlReaderSettings xmlSettings = new XmlReaderSettings();
@@ -1925,7 +1925,7 @@ namespace Dorvitec.Business
                 // external entities.
                 xmlSettings.DtdProcessing = DtdProcessing.Prohibit;
                 xmlSettings.XmlResolver = null;
-                using (XmlReader xmlReader = XmlReader.Create(xmlInfo, xmlSettings))
+                using (XmlReader xmlReader = XmlReader.Create(fileName, xmlSettings))
                 {
                     ds.ReadXml(xmlReader);
                 }
@@ -1936,7 +1936,7 @@ namespace Dorvitec.Business
                     dbConn.Open();
                     // The XML's first table is copied to a temp table on this connection, so that
                     // RightAdd can be joined to it in SQL.
-                    string tmpTempName = DatabaseService.DataTableToSqlTmpTable(db, dbConn, ds.Tables[0]);
+                    string tempTableName = DatabaseService.DataTableToSqlTmpTable(db, dbConn, ds.Tables[0]);
                     sqlBuilder.Length = 0;
                     sqlBuilder.AppendLine("SELECT  a.id, a.ParentID, a.Depth, a.ModuleID, a.ModuleName, a.isModule,a.isReport, a.SoftExplain,");
                     sqlBuilder.AppendLine("		   ISNULL(b.AddNew, CAST(0 AS BIT)) AS AddNew,");
@@ -1945,7 +1945,7 @@ namespace Dorvitec.Business
                     sqlBuilder.AppendLine("        ISNULL(b.ReadRec, CAST(0 AS BIT)) AS ReadRec,");
                     sqlBuilder.AppendLine("        ISNULL(b.Post, CAST(0 AS BIT)) AS Post,");
                     sqlBuilder.AppendLine("        ISNULL(b.AddIn, CAST(0 AS BIT)) AS AddIn");
-                    sqlBuilder.AppendLine("FROM    [" + tmpTempName + "] a");
+                    sqlBuilder.AppendLine("FROM    [" + tempTableName + "] a");
                     sqlBuilder.AppendLine("        LEFT JOIN RightAdd b ON a.ModuleID = b.ModuleID AND b.UserNo = @UserNo");
                     sqlBuilder.AppendLine("ORDER BY a.id");
                 

@@ -537,7 +537,7 @@ namespace Dorvitec.Business
 
             // The OrganizationID column is written only when the GroupRight table has it, so the
             // same code runs on databases with and without that column.
-            bool isChannelGroup = Generic.ExistColumn("GroupRight", "OrganizationID");
+            bool existOrganizationID = Generic.ExistColumn("GroupRight", "OrganizationID");
 
             // AcceptChanges runs before the tables are copied, so rows marked as deleted are
             // dropped for good and every remaining row is copied as current data.
@@ -577,8 +577,8 @@ namespace Dorvitec.Business
             // batch runs as one command, so a failure rolls back both steps together.
             sqlCommand.Length = 0;
             sqlCommand.AppendLine("DELETE FROM [GroupRight] WHERE GroupID = @GroupID");
-            sqlCommand.AppendLine(string.Format("INSERT  INTO [GroupRight] ( GroupID, GroupName,ChannelID {0})", (isChannelGroup ? ",OrganizationID" : "")));
-            sqlCommand.AppendLine(string.Format("	SELECT  @GroupID, GroupName,ChannelID {0}", (isChannelGroup ? ",OrganizationID" : "")));
+            sqlCommand.AppendLine(string.Format("INSERT  INTO [GroupRight] ( GroupID, GroupName,ChannelID {0})", (existOrganizationID ? ",OrganizationID" : "")));
+            sqlCommand.AppendLine(string.Format("	SELECT  @GroupID, GroupName,ChannelID {0}", (existOrganizationID ? ",OrganizationID" : "")));
             sqlCommand.AppendLine("	FROM    " + tableGroupRightName);
             sqlCommand.AppendLine();
 
