@@ -42,7 +42,7 @@ namespace Dorvitec.Business
             {
                 // The scalar is parsed through its string form. Any count of one or more counts as
                 // existing.
-                result = (int.Parse(obj.ToString()) > 0); ;
+                result = (int.Parse(obj.ToString()) > 0);
             }
 
             return result;

@@ -192,7 +192,6 @@ namespace Dorvitec.Business
 
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = groupSqlBuilder.ToString() + columnSqlBuilder.ToString() + whereSqlBuilder.ToString() + " ORDER BY a.UserNo ASC";
-            cmd.CommandType = CommandType.Text;
             DataSet result = data.ExecuteQueryDataSet(cmd);
             result.Tables[0].TableName = "Right";
 
@@ -1438,7 +1437,7 @@ namespace Dorvitec.Business
                 sqlBuilder.AppendLine(") ");
 
                 sqlBuilder.AppendLine("SELECT a.Customer_ID, a.Abbrev, a.Customer_Na");
-                sqlBuilder.AppendLine(string.Format("{0}", existOrganizationID ? ",a.OrganizationID, RO.Organization " : ""));
+                sqlBuilder.AppendLine(existOrganizationID ? ",a.OrganizationID, RO.Organization " : "");
                 sqlBuilder.AppendLine("FROM Customer a");
                 if (existOrganizationID)
                 {
@@ -1507,9 +1506,9 @@ namespace Dorvitec.Business
                 sqlBuilder.AppendLine(") ");
 
                 sqlBuilder.AppendLine("SELECT a.Warehouse_No, a.Warehouse_Na");
-                sqlBuilder.AppendLine(string.Format("{0}", existOrganizationID ? ",RO.OrganizationID,RO.Organization" : ""));
+                sqlBuilder.AppendLine(existOrganizationID ? ",RO.OrganizationID,RO.Organization" : "");
                 sqlBuilder.AppendLine("FROM Warehouse a");
-                sqlBuilder.AppendLine(string.Format("{0}", existOrganizationID ? "LEFT JOIN RightOrganization RO ON A.OrganizationID = RO.ID" : ""));
+                sqlBuilder.AppendLine(existOrganizationID ? "LEFT JOIN RightOrganization RO ON A.OrganizationID = RO.ID" : "");
                 // Warehouses are matched by their ChannelID against the channel subtree. A NULL
                 // ChannelID becomes '' and matches nothing unless the tree contains an empty ID.
                 sqlBuilder.AppendLine("WHERE ISNULL(a.ChannelID, '') IN (SELECT Customer_ID FROM RootNodeCTE)");
@@ -1523,9 +1522,9 @@ namespace Dorvitec.Business
             else
             {
                 sqlBuilder.AppendLine("SELECT a.Warehouse_No, a.Warehouse_Na");
-                sqlBuilder.AppendLine(string.Format("{0}", existOrganizationID ? ",RO.OrganizationID,RO.Organization" : ""));
+                sqlBuilder.AppendLine(existOrganizationID ? ",RO.OrganizationID,RO.Organization" : "");
                 sqlBuilder.AppendLine("FROM Warehouse a");
-                sqlBuilder.AppendLine(string.Format("{0}", existOrganizationID ? "LEFT JOIN RightOrganization RO ON A.OrganizationID = RO.ID" : ""));
+                sqlBuilder.AppendLine(existOrganizationID ? "LEFT JOIN RightOrganization RO ON A.OrganizationID = RO.ID" : "");
 
             }
 
@@ -1707,7 +1706,6 @@ namespace Dorvitec.Business
                     // trimmed before they are compared.
                     if (reader["Password"].ToString().Trim() != Password.Trim())
                     {
-                        rightResult = null;
                         reader.Close();
                         return null;
                     }
@@ -1805,7 +1803,7 @@ namespace Dorvitec.Business
                 sqlBuilder.AppendLine(string.Format("SELECT a.* {0} FROM Company a", existOrg ? ",RO.Organization" : ""));
                 sqlBuilder.AppendLine("     INNER JOIN Customer b ON a.Company_ID=b.Company_ID");
                 sqlBuilder.AppendLine("     INNER JOIN RootNodeCTE rnc ON b.Customer_ID=rnc.Customer_ID");
-                sqlBuilder.AppendLine(string.Format("{0}", existOrg ? " LEFT JOIN RightOrganization RO ON a.OrganizationID = RO.ID" : ""));
+                sqlBuilder.AppendLine(existOrg ? " LEFT JOIN RightOrganization RO ON a.OrganizationID = RO.ID" : "");
             }
 
             Database db = DatabaseService.NewDatabase();
@@ -2277,7 +2275,7 @@ namespace Dorvitec.Business
                 cmd.ExecuteNonQuery();
 
                 // Rows are ordered by DisplayIndex when it is set, and by ID otherwise.
-                cmd = db.GetSqlStringCommand(string.Format("SELECT * FROM " + TempTableName + " ORDER BY ISNULL(DisplayIndex, ID)"));
+                cmd = db.GetSqlStringCommand("SELECT * FROM " + TempTableName + " ORDER BY ISNULL(DisplayIndex, ID)");
                 cmd.Connection = conn;
                 ds = db.ExecuteDataSet(cmd);
                 ds.Tables[0].TableName = "UIModuleNet";
