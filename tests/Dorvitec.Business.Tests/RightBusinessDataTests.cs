@@ -6,7 +6,7 @@ using static Dorvitec.Business.Tests.TestData;
 
 namespace Dorvitec.Business.Tests
 {
-    /// <summary>RightBusiness jobs on data rights, channels and organisations.</summary>
+    /// <summary>RightBusiness operations on data rights, channels and organisations.</summary>
     public class RightBusinessDataTests
     {
         public RightBusinessDataTests() { Catalog.Ensure(); }

@@ -6,7 +6,7 @@ using static Dorvitec.Business.Tests.TestData;
 
 namespace Dorvitec.Business.Tests
 {
-    /// <summary>RightBusiness jobs on module rights.</summary>
+    /// <summary>RightBusiness operations on module rights.</summary>
     public class RightBusinessModuleTests
     {
         public RightBusinessModuleTests()

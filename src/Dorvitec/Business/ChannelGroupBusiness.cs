@@ -183,9 +183,9 @@ namespace Dorvitec.Business
         /// <returns>·µ»Ø¿Í»§×éÈÝÆ÷</returns>
         public static DataSet SelectByGroupID(string groupID)
         {
-            // The batch returns thirteen result sets in a fixed order. The index-based renaming at
-            // lines 255–267 depends on that order. Adding, removing or reordering a SELECT
-            // requires changing both places together.
+            // The batch returns thirteen result sets in a fixed order. The index-based renaming
+            // below depends on that order. Adding, removing or reordering a SELECT requires
+            // changing both places together.
             StringBuilder sbSQL = new StringBuilder();
             // LEFT JOINs keep a row even when the referenced customer, organisation or master
             // record is missing. In that case the looked-up name columns are null.
